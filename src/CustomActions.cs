@@ -84,7 +84,7 @@ namespace InstallChainer
                     }
                 } while (!DirectoryCreated);
 
-                string ProcArgs = string.Format("extract={0}", TempDir);
+                string ProcArgs = string.Format("extract=\"{0}\"", TempDir);
                 Process CmdProcess = new Process
                 {
                     StartInfo =
@@ -101,6 +101,7 @@ namespace InstallChainer
                 // exist once it is zero.
                 if (CmdProcess.ExitCode != 0)
                 {
+                    System.IO.Directory.Delete(TempDir, true);
                     throw new Exception("Failed to extract Msi.");
                 }
 
@@ -113,6 +114,7 @@ namespace InstallChainer
             // installer; a non-numeric value throws here before anything is installed.
             using (Transaction transaction = Transaction.FromHandle(new IntPtr(Convert.ToInt32(Args[0])), true))
             {
+                bool Chained = false;
                 transaction.Join(TransactionAttributes.None);
 
                 if (string.IsNullOrEmpty(MsiLocation))
@@ -128,6 +130,7 @@ namespace InstallChainer
                         IntPtr foregroundWindow = GetForegroundWindow();
                         Installer.SetInternalUI(InstallUIOptions.Silent | InstallUIOptions.UacOnly, ref foregroundWindow);
                         Installer.InstallProduct(MsiLocation, Properties);
+                        Chained = true;
                     }
                     catch (Exception e)
                     {
@@ -136,9 +139,17 @@ namespace InstallChainer
                 }
 
 
-                // Commit runs even when the chained install failed or was skipped, because those
-                // errors are only written to the console.
-                transaction.Commit();
+                // A failed or skipped chained install rolls the whole transaction back and ends
+                // the process with exit code 1, so the calling installer sees it.
+                if (Chained)
+                {
+                    transaction.Commit();
+                }
+                else
+                {
+                    transaction.Rollback();
+                    Environment.ExitCode = 1;
+                }
             }
 
             // Cleanup the temporary directory we extracted the msi to as a cache artifact.
@@ -159,8 +170,8 @@ namespace InstallChainer
             GetValueOrEmpty(Args, 3, out ExeToRun);
             if (!string.IsNullOrEmpty(ExeToRun))
             {
-                // Args[3] is optional; every argument after it is joined with single spaces and
-                // passed to that program, which is started without waiting.
+                // Args[3] is optional; every argument after it is quoted, joined with single spaces
+                // and passed to that program, which is started without waiting.
                 if (File.Exists(ExeToRun))
                 {
                     string remainingParams = "";
@@ -168,7 +179,7 @@ namespace InstallChainer
                     {
                         for (int ArgIndex = 4; ArgIndex < Args.Length; ++ArgIndex)
                         {
-                            remainingParams += Args[ArgIndex] + " ";
+                            remainingParams += "\"" + Args[ArgIndex] + "\" ";
                         }
                         remainingParams = remainingParams.Trim();
                     }
